@@ -12,7 +12,7 @@ namespace BrisaRix.Tests
         // The drawer's replies arrive on the reader thread, so the status is awaited, not slept for.
         private static void WaitForStatus(MainWindowViewModel viewModel, string status)
         {
-            using var changed = new ManualResetEventSlim();
+            var changed = new ManualResetEventSlim();
             viewModel.PropertyChanged += (s, e) => { if (viewModel.DrawerStatus == status) changed.Set(); };
             if (viewModel.DrawerStatus != status)
                 changed.Wait(TimeSpan.FromSeconds(5));
