@@ -53,11 +53,13 @@ namespace BrisaRix
         public async void Connect(string strComPort)
         {
             // The listener starts only after the port opens, and a status query follows so the
-            // state is known right after connecting.
+            // state is known right after connecting. A listener still ending after the last
+            // disconnect is waited for, so that a new one reads the new port.
             if(await _connect(strComPort))
             {
-                if (!_bgwComListener.IsBusy) 
-                    _bgwComListener.RunWorkerAsync();
+                while (_bgwComListener.IsBusy)
+                    await Task.Delay(10);
+                _bgwComListener.RunWorkerAsync();
 
                 _sendCommand(GET_STATUS_CODE);
             }
@@ -150,12 +152,17 @@ namespace BrisaRix
             }
             catch (Exception)
             {
+                // A failed write disconnects as a failed read does, unless a disconnect is under way.
+                if (_bgwComListener.CancellationPending) return;
+                _bgwComListener.CancelAsync();
+                _disconnect();
             }
         }
         /// <summary>
         /// Reads one byte at a time until the buffer matches a known code or contains a line
         /// ending; a read error cancels the listener, disconnects and returns the bytes gathered so
-        /// far.
+        /// far. After a disconnect has cancelled the listener, the read fails as the port closes,
+        /// and the bytes are returned at once.
         /// </summary>
         private byte[] _readCommand()
         {
@@ -171,6 +178,7 @@ namespace BrisaRix
                 }
                 catch (Exception)
                 {
+                    if (_bgwComListener.CancellationPending) return commandBuffer.ToArray();
                     _bgwComListener.CancelAsync();
                     _disconnect();
                     return commandBuffer.ToArray();
