@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO.Ports;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -194,7 +193,7 @@ namespace BrisaRix
         {
             // BitConverter formats bytes as upper-case hex pairs joined by dashes, e.g. {0x1D,
             // 0x61} gives "1D-61", matching the code constants.
-            string strValueIn = BitConverter.ToString(tempBuffer.ToArray()); //convert the byte buffer to string
+            string strValueIn = BitConverter.ToString(tempBuffer); //convert the byte buffer to string
 
             //check if command has been received
             if (_commandList.Contains(strValueIn))
@@ -209,7 +208,7 @@ namespace BrisaRix
         }
         private void _parseMessage(byte[] bMessageIn)
         {
-            string messageString = BitConverter.ToString(bMessageIn.ToArray()); //convert the byte buffer to string
+            string messageString = BitConverter.ToString(bMessageIn); //convert the byte buffer to string
 
             // Only exact four-byte status replies change the state; any other message is ignored.
             if (messageString == STATUS_OPEN_CODE)
