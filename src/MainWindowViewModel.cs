@@ -77,8 +77,8 @@ namespace BrisaRix
 
             // Drawer events can be raised from the listener thread; the handler only raises change
             // notifications and does not touch controls directly.
-            _usbDrawer.DrawerStatusChanged += (e, a) => this._notifyPropertyChanged("DrawerStatus");
-            _usbDrawer.DrawerConnectionStatusChanged += (e, a) => { this._notifyPropertyChanged("IsConnected"); this._notifyPropertyChanged("ConnectedButtonText"); };
+            _usbDrawer.DrawerStatusChanged += (sender, e) => this._notifyPropertyChanged("DrawerStatus");
+            _usbDrawer.DrawerConnectionStatusChanged += (sender, e) => { this._notifyPropertyChanged("IsConnected"); this._notifyPropertyChanged("ConnectedButtonText"); };
         }
             
         void _notifyPropertyChanged([CallerMemberName] string propertyName = "")
