@@ -189,11 +189,11 @@ namespace BrisaRix
 
             return commandBuffer.ToArray();
         }
-        private bool _isEndOfLine(byte[] tempBuffer)
+        private bool _isEndOfLine(byte[] commandBuffer)
         {
             // BitConverter formats bytes as upper-case hex pairs joined by dashes, e.g. {0x1D,
             // 0x61} gives "1D-61", matching the code constants.
-            string strValueIn = BitConverter.ToString(tempBuffer); //convert the byte buffer to string
+            string strValueIn = BitConverter.ToString(commandBuffer); //convert the byte buffer to string
 
             //check if command has been received
             if (_commandList.Contains(strValueIn))
